@@ -382,7 +382,7 @@ namespace DW2WIN
             {
                 Environment.Exit(StatusCommand.Run(args));
             }
-            else if (!Environment.UserInteractive && !HasServiceSetupCommand(args))
+            else if (!Environment.UserInteractive && Environment.OSVersion.Platform == PlatformID.Win32NT && !HasServiceSetupCommand(args))
             {
                 // Windows services launch without an interactive console. Apply the policy before
                 // any registry/config/DocuWare checks so missing operational settings cannot crash
@@ -392,6 +392,8 @@ namespace DW2WIN
 
             var builder = new Builder();
             IConfiguration config = builder.Config();
+            licenseURL = config["LicenseUrl"] ?? "";
+            if (!string.IsNullOrWhiteSpace(config["CredentialsUrl"])) Vars.CredentialsUrl = config["CredentialsUrl"];
             Log.Logger = new LoggerConfiguration()
                 .ReadFrom.Configuration(config)
                 .CreateLogger();

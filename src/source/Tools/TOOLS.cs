@@ -3404,7 +3404,7 @@ namespace DW2WIN
         private static bool IsInsideFolder(string folder, string path)
         {
             var fullFolder = Path.GetFullPath(string.IsNullOrEmpty(folder) ? "." : folder);
-            if (!fullFolder.EndsWith(Path.DirectorySeparatorChar))
+            if (!fullFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 fullFolder += Path.DirectorySeparatorChar;
             }
