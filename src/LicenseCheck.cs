@@ -35,7 +35,7 @@ namespace DW2WIN
                 request.AddJsonBody(new { customer, organization, product, version });
 
                 var response = await client.ExecuteAsync<LicenseAnswer>(request);
-                if (response.ResponseStatus != ResponseStatus.Completed)
+                if (response.StatusCode == 0)
                 {
                     throw new LicenseServerUnreachableException(response.ErrorException ?? new Exception(response.ErrorMessage ?? response.ResponseStatus.ToString()));
                 }
