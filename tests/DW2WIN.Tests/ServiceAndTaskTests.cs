@@ -61,7 +61,6 @@ namespace DW2WIN.Tests
         {
             using var stage = new Stage();
             using var taldavan = new Taldavan(stage);
-            stage.Settings("{ \"LicenseUrl\": \"" + taldavan.Url + "\" }");
             Assert.Equal(0, stage.Run("install-service", "--nopause").ExitCode);
             stage.RegisterLogin();
             Assert.Equal(0, stage.Run("init", "-g", "demo", "-a", "Buchhaltung", "--nopause").ExitCode);

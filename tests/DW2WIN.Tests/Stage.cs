@@ -125,7 +125,10 @@ namespace DW2WIN.Tests
         }
     }
 
-    /// <summary>stubs/taldavan/server.py on a free port of 127.0.0.1, with the credentials record of the stage's archive.</summary>
+    /// <summary>
+    /// stubs/taldavan/server.py on a free port of 127.0.0.1, with the credentials record of the stage's
+    /// archive; the stage's runs get LicenseUrl and CredentialsUrl pointed at it.
+    /// </summary>
     internal sealed class Taldavan : IDisposable
     {
         private readonly Process server;
@@ -145,6 +148,7 @@ namespace DW2WIN.Tests
             });
             server.ErrorDataReceived += (s, e) => { };
             server.BeginErrorReadLine();
+            stage.Settings("{ \"LicenseUrl\": \"" + Url + "\", \"CredentialsUrl\": \"" + Url + "/api/credentials\" }");
             for (int i = 0; i < 100; i++)
             {
                 try { using (new TcpClient("127.0.0.1", port)) return; } catch (SocketException) { Thread.Sleep(100); }
@@ -240,7 +244,7 @@ namespace DW2WIN.Tests
             var table = (DocumentIndexFieldTable)document.Fields.First(f => f.FieldName == "PARAMETER").Item;
             foreach (var (group, parm, value) in values)
             {
-                var row = table.Row.FirstOrDefault(r => (string)r.ColumnValue[0].Item == group && (string)r.ColumnValue[1].Item == parm);
+                var row = table.Row.FirstOrDefault(r => group.Equals((string)r.ColumnValue[0].Item, StringComparison.OrdinalIgnoreCase) && parm.Equals((string)r.ColumnValue[1].Item, StringComparison.OrdinalIgnoreCase));
                 if (row == null)
                     table.Row.Add(row = new DocumentIndexFieldTableRow { ColumnValue = { DocumentIndexField.Create("PARAM_GROUP", group), DocumentIndexField.Create("PARAM_PARM", parm), DocumentIndexField.Create("PARAM_VALUE", "") } });
                 row.ColumnValue[2].Item = value;
