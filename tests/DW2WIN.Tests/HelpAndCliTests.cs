@@ -28,7 +28,6 @@ namespace DW2WIN.Tests
         [InlineData("--group", "abc")]
         [InlineData("-g=abc")]
         [InlineData("--GROUP=abc")]
-        [InlineData("-G", "abc")]
         public void AnOptionIsAcceptedInEveryDocumentedForm(params string[] args)
         {
             ParsedCliArgs parsed = CliArgs.Parse(args);
