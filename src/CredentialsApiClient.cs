@@ -7,8 +7,8 @@ namespace DW2WIN
     class CredentialsApiClient : IDisposable
     {
         private readonly RestClient _client;
-        private const string Username = "admin";
-        private const string Password = "<password>";
+        private static string Username => Vars.CredentialsUser;
+        private static string Password => Vars.CredentialsPassword;
 
         public CredentialsApiClient(string requestUrl)
         {

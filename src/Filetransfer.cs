@@ -101,7 +101,7 @@ namespace DW2WIN
                     }
 
                     filter.Condition.Add(DialogExpressionCondition.Create((filterWert[0]).ToUpper(), (filterWert[1]).ToUpper()));
-                    if (filterWert[0].ToUpper() == updateField.ToUpper())
+                    if (filterWert[0].ToUpper() == updateField?.Split(',')[0].ToUpper())
                     {
                         extraUpdateFeldExists = true;
                     }
@@ -253,6 +253,7 @@ namespace DW2WIN
                             catch (Exception e)
                             {
                                 Tools.WriteLog($"Could not move {newFileName} to {targetFilename}" + $", retry export setting status to blank! - Aborting! Error: {e.Message}", "E");
+                                if (!noupdate) Tools.CleanSingleIndexValue(platformClient, fileCabinet, selfdoc, updateField?.Split(',')[0]);
                                 break;
                             }
                             /* End Target Filename */

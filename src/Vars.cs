@@ -19,6 +19,8 @@ namespace DW2WIN
         public static string DwDocId = "";
         public static bool suppressProcessExit;
         public static string CredentialsUrl = "https://services2.taldavan.example/api/credentials";
+        public static string CredentialsUser = "";
+        public static string CredentialsPassword = "";
 
         // licence
         public static List<KeyValuePair<string, string>> Licenses = new List<KeyValuePair<string, string>>();

@@ -394,6 +394,8 @@ namespace DW2WIN
             IConfiguration config = builder.Config();
             licenseURL = config["LicenseUrl"] ?? "";
             if (!string.IsNullOrWhiteSpace(config["CredentialsUrl"])) Vars.CredentialsUrl = config["CredentialsUrl"];
+            Vars.CredentialsUser = config["CredentialsUser"] ?? "";
+            Vars.CredentialsPassword = config["CredentialsPassword"] ?? "";
             Log.Logger = new LoggerConfiguration()
                 .ReadFrom.Configuration(config)
                 .CreateLogger();

@@ -13,6 +13,13 @@ namespace DW2WIN.Tests
                 .Count(d => d.TryGetProperty("annotations", out var a) && a.EnumerateArray().Any(x => x.GetProperty("type").GetString() == "StampPlacement"));
         }
 
+        private static string Status(Stage stage, int id)
+        {
+            using var archive = JsonDocument.Parse(File.ReadAllText(Path.Combine(stage.Archive, "archive.json")));
+            return archive.RootElement.GetProperty("documents").EnumerateArray().Single(d => d.GetProperty("id").GetInt32() == id)
+                .GetProperty("fields").TryGetProperty("STATUSFELD", out var status) ? status.ToString() : "";
+        }
+
         [Fact]
         public void ExportWritesEachMatchingDocumentIntoItsFolderMarksAndStampsItOnce()
         {
@@ -47,6 +54,28 @@ namespace DW2WIN.Tests
             Program.Export();
 
             Assert.Equal(new[] { "CSVDateien/buchungen-2026-11.2.csv" }, Program.Exported(stage));
+        }
+
+        /// <summary>statusUpdate as name plus value; a copy that fails (a full disk) leaves the document unmarked, so the next run exports it.</summary>
+        [Fact]
+        public void AFailedCopyLeavesTheDocumentUnmarkedAndTheStatusValueIsWrittenToItsField()
+        {
+            using var stage = new Stage();
+            Program.LogIn(stage);
+            Program.License("DW2WIN");
+            Program.Configure(stage, ("statusUpdate", "STATUSFELD,exportiert"));
+            string full = Path.Combine(stage.Export, "SEPADateien", "sepa-2026-11.1.pdf");
+            Directory.CreateDirectory(Path.GetDirectoryName(full));
+            System.Diagnostics.Process.Start("ln", $"-s /dev/full \"{full}\"").WaitForExit();
+
+            Program.Export();
+
+            Assert.Equal("", Status(stage, 1));
+            File.Delete(full);
+            Program.Export();
+
+            Assert.Equal(new[] { "CSVDateien/buchungen-2026-11.2.csv", "SEPADateien/sepa-2026-11.1.pdf" }, Program.Exported(stage));
+            Assert.Equal("exportiert", Status(stage, 1));
         }
 
         [Fact]

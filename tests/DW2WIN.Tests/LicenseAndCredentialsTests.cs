@@ -74,5 +74,27 @@ namespace DW2WIN.Tests
             FasResponse down = await CredentialsHelper.GetCredentials(url, "demo", "demo-secret");
             Assert.Contains("contact taldavan", down.RC);
         }
+
+        [Fact]
+        public async Task TheCredentialsServerIsAskedWithTheAccountFromTheSettings()
+        {
+            using var stage = new Stage();
+            int port = Taldavan.FreePort();
+            using var listener = new HttpListener { AuthenticationSchemes = AuthenticationSchemes.Basic };
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            stage.Settings("{ \"CredentialsUrl\": \"http://127.0.0.1:" + port + "/api/credentials\", \"CredentialsUser\": \"svc\", \"CredentialsPassword\": \"svc-secret\" }");
+
+            var run = Task.Run(() => stage.Run("-c", "demo", "-p", "demo-secret", "--nopause"));
+            var context = await listener.GetContextAsync();
+            var identity = (HttpListenerBasicIdentity)context.User.Identity;
+            byte[] body = Encoding.UTF8.GetBytes("{\"RC\": \"Wrong password for customer demo\"}");
+            context.Response.ContentType = "application/json";
+            context.Response.OutputStream.Write(body, 0, body.Length);
+            context.Response.Close();
+
+            Assert.Equal(1, (await run).ExitCode);
+            Assert.Equal(("svc", "svc-secret"), (identity.Name, identity.Password));
+        }
     }
 }

@@ -1,3 +1,4 @@
+using Serilog;
 using Xunit;
 
 namespace DW2WIN.Tests
@@ -36,6 +37,19 @@ namespace DW2WIN.Tests
             Assert.Equal("SEPADateien/sepa-2026-11.1.pdf", Program.Exported(stage)[0]);
             service.Stop();
             Assert.True(Vars.scheduler.IsShutdown);
+        }
+
+        /// <summary>The service logs on for as long as it runs: a log line must not leave its properties on the log context.</summary>
+        [Fact]
+        public void ALogLineLeavesNoPropertyBehindForTheNextOne()
+        {
+            var log = new LogCapture();
+            Log.Logger = new LoggerConfiguration().Enrich.FromLogContext().WriteTo.Sink(log).CreateLogger();
+
+            Tools.WriteLog("exported", "E");
+            Log.Information("next: {Severity}");
+
+            Assert.True(log.Has("next: {Severity}"));
         }
     }
 }

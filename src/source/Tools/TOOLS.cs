@@ -328,8 +328,8 @@ namespace DW2WIN
         /// <param name="noencoding">if set to <c>true</c> [noencoding].</param>
         public static void WriteLog(string line, string logIdent = "", bool noencoding = false)
         {
-            LogContext.PushProperty("Org", Vars.organizationName);
-            LogContext.PushProperty("Severity", logIdent);
+            using var orgProperty = LogContext.PushProperty("Org", Vars.organizationName);
+            using var severityProperty = LogContext.PushProperty("Severity", logIdent);
 
             switch (logIdent)
             {
@@ -1485,7 +1485,7 @@ namespace DW2WIN
                                 }
                             }
 
-                            if (exportStatusField == updateField.ToUpper())
+                            if (exportStatusField == updateField?.Split(',')[0].ToUpper())
                             {
                                 presence = true;
                             }
@@ -1533,7 +1533,7 @@ namespace DW2WIN
                 }
                 else
                 {
-                    indexValues.Add(DocumentIndexField.Create(updateField, rValue));
+                    indexValues.Add(DocumentIndexField.Create(exportStatusField, rValue));
                 }
 
             }
@@ -2209,7 +2209,7 @@ namespace DW2WIN
                 else
                 {
 
-                    List<Document> Dd1 = FindWithKeyAndFilter(platformClient, fileCabinet, analyzeString, key, importfilter,
+                    result = FindWithKeyAndFilter(platformClient, fileCabinet, analyzeString, key, importfilter,
                                 creditFilter, debitFilter, mark);
                 }
             }
@@ -2278,7 +2278,7 @@ namespace DW2WIN
                 query = AddFilter(query, importfilter, creditFilter, debitFilter, mark);
                 List<Document> Dd2 = ReadDW(platformClient, fileCabinet.Name, false, query);
 
-                if (Dd2.Count != 1)
+                if (Dd2.Count == 1)
                 {
                     Dd1 = Dd2;
                 }
@@ -2962,7 +2962,7 @@ namespace DW2WIN
             }
 
             Type type = InstanceOfAType.GetType();
-            return type.GetProperties(BindingFlags.Public);
+            return type.GetProperties(BindingFlags.Public | BindingFlags.Instance);
         }
 
         /// <summary>
@@ -3035,6 +3035,10 @@ namespace DW2WIN
 
                     // retry
                     diFields = platformClient.ChangeIndexValues(document, indexValues);
+                }
+                else
+                {
+                    throw;
                 }
             }
 
