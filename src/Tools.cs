@@ -160,12 +160,12 @@ namespace DW2WIN
         }
 
         /// <summary>
-        /// Gets the type of the it typ of field in file cabinet.
+        /// Gets the item type of a field in the file cabinet.
         /// </summary>
         /// <param name="fileCabinet">The file cabinet.</param>
         /// <param name="fieldNameUpper">The field name upper.</param>
         /// <returns></returns>
-        public static ItemChoiceType GetItTypOfFieldInFileCabinet(FileCabinet fileCabinet, string fieldNameUpper)
+        public static ItemChoiceType GetItemTypeOfFieldInFileCabinet(FileCabinet fileCabinet, string fieldNameUpper)
         {
             // Get the primitive field type with the given field name
             var fileCabinetField = fileCabinet.Fields.Find(f => f.DBFieldName == fieldNameUpper);
@@ -306,7 +306,6 @@ namespace DW2WIN
                 smtp.Port = Vars.smtpPort;
                 smtp.Host = Vars.smtpHost;
                 smtp.EnableSsl = Vars.smtpEnableSsl;
-                smtp.UseDefaultCredentials = smtp.UseDefaultCredentials;
                 smtp.Credentials = new NetworkCredential(Vars.smtpUser, Vars.smtpPassword);
                 smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
 
@@ -373,7 +372,7 @@ namespace DW2WIN
             try
             {
                 var organizationId = Vars.organizationID;
-                var platformUrl = Vars.DocuWareServerUrl.TrimEnd(Convert.ToChar("/")) + "/DocuWare/Platform/WebClient";
+                var platformUrl = Vars.DocuWareServerUrl.TrimEnd('/') + "/DocuWare/Platform/WebClient";
                 var integrationInfo = new DWIntegrationInfo(platformUrl, organizationId, false);
                 var kind = IntegrationType.View;
 
@@ -463,7 +462,7 @@ namespace DW2WIN
             updatefieldName = updatefieldName.ToUpper();
 
             // Find the "LOCK" table
-            var table = document.Fields.FirstOrDefault(f => f.FieldName == tableName && f.ItemElementName == ItemChoiceType.Table) as DocumentIndexField;
+            var table = document.Fields.FirstOrDefault(f => f.FieldName == tableName && f.ItemElementName == ItemChoiceType.Table);
 
             // Check if table exists and has rows
             if (table is { IsNull: false })
@@ -477,14 +476,12 @@ namespace DW2WIN
                     r.ColumnValue.Exists(c => c.FieldName == searchKeyfieldName && (string)c.Item == searchKey));
 
                     // check if row found
-                    var tempField = searchRow?.ColumnValue.FirstOrDefault(c => c.FieldName == updatefieldName);
+                    var rowField = searchRow?.ColumnValue.FirstOrDefault(c => c.FieldName == updatefieldName);
 
-                    if (tempField != null)
+                    if (rowField != null)
                     {
-                        // get rowfield
-                        var rowField = tempField;
                         ItemChoiceType ict = ItemChoiceType.String;
-                        string ict2 = updateValue;
+                        string compareValue = updateValue;
                         decimal convertDecimal = 0;
 
                         // check if empty column
@@ -506,22 +503,22 @@ namespace DW2WIN
                                 // try de first
                                 var provider = CultureInfo.CreateSpecificCulture("de-DE");
 
-                                if (decimal.TryParse(ict2, styles, provider, out convertDecimal))
+                                if (decimal.TryParse(compareValue, styles, provider, out convertDecimal))
                                 {
-                                    ict2 = convertDecimal.ToString();
+                                    compareValue = convertDecimal.ToString();
                                 }
                                 else
                                 {
                                     // parse with en-US
                                     provider = CultureInfo.CreateSpecificCulture("en-US");
 
-                                    if (decimal.TryParse(ict2, styles, provider, out convertDecimal))
+                                    if (decimal.TryParse(compareValue, styles, provider, out convertDecimal))
                                     {
-                                        ict2 = convertDecimal.ToString();
+                                        compareValue = convertDecimal.ToString();
                                     }
                                     else
                                     {
-                                        ict2 = ict2.Replace(".", "");
+                                        compareValue = compareValue.Replace(".", "");
                                     }
                                 }
 
@@ -531,7 +528,7 @@ namespace DW2WIN
                                 }
                                 else
                                 {
-                                    if (ict2 != rowField.Item.ToString())
+                                    if (compareValue != rowField.Item.ToString())
                                     {
                                         returnbool = false;
                                     }
@@ -540,14 +537,12 @@ namespace DW2WIN
                             }
                             catch
                             {
-                                ict2 = ict2.Replace(".", "");
+                                compareValue = compareValue.Replace(".", "");
                             }
                         }
                         else if (ict is ItemChoiceType.Date or ItemChoiceType.DateTime)
                         {
-                            var convDate = "";
-
-                            convDate = updateValue;
+                            var convDate = updateValue;
 
                             if (language == "en-US")
                             {
@@ -562,7 +557,7 @@ namespace DW2WIN
 
                             if (Vars.trace)
                             {
-                                Tools.WriteLog($"I=>Converted {rowField.FieldName} from '{ict2}' to '{convDate}' (language={language})", "T");
+                                Tools.WriteLog($"I=>Converted {rowField.FieldName} from '{compareValue}' to '{convDate}' (language={language})", "T");
                             }
 
                             if (rowField.IsNull)
@@ -571,7 +566,7 @@ namespace DW2WIN
                             }
                             else
                             {
-                                if (ict2 != rowField.Item.ToString())
+                                if (compareValue != rowField.Item.ToString())
                                 {
                                     returnbool = false;
                                 }
@@ -588,7 +583,7 @@ namespace DW2WIN
                             }
                             else
                             {
-                                if (ict2 != rowField.Item.ToString())
+                                if (compareValue != rowField.Item.ToString())
                                 {
                                     returnbool = false;
                                 }
@@ -819,9 +814,9 @@ namespace DW2WIN
                     continue;
                 }
 
-                string[] Entry = tempPrefix.ToString().Split(',');
+                string[] Entry = tempPrefix.Split(',');
 
-                if (Entry[0].ToString().ToLower() == Field.FieldName.ToLower())
+                if (Entry[0].ToLower() == Field.FieldName.ToLower())
                 {
                     var Invoiceprefix = Entry[1].Replace("\"", string.Empty);
 
@@ -1092,7 +1087,7 @@ namespace DW2WIN
             try
             {
                 //parse date string  
-                var dt = DateTime.Parse(date);
+                DateTime.Parse(date);
                 //successfully parsed and return true  
                 return true;
             }
@@ -1125,7 +1120,7 @@ namespace DW2WIN
 
             // Get the sections text
 
-            var fileCabinet = document.GetDocumentFromSelfRelation();
+            var indexedDoc = document.GetDocumentFromSelfRelation();
 
             foreach (string stampfield in stampfields)
             {
@@ -1150,7 +1145,7 @@ namespace DW2WIN
                 }
 
                 // get document index
-                var documentIndexFieldTemp = fileCabinet.Fields.Find(x => x.FieldName.Equals(stampfield.ToUpper()));
+                var documentIndexFieldTemp = indexedDoc.Fields.Find(x => x.FieldName.Equals(stampfield.ToUpper()));
 
                 var newField = "";
 
@@ -1178,7 +1173,7 @@ namespace DW2WIN
 
                         try
                         {
-                            var ict = GetItTypOfFieldInFileCabinet(Vars.fileCabinet, documentIndexFieldTemp.FieldName);
+                            var ict = GetItemTypeOfFieldInFileCabinet(Vars.fileCabinet, documentIndexFieldTemp.FieldName);
 
                             // check if temp is decimal
                             if (ict == ItemChoiceType.Decimal && !string.IsNullOrEmpty(temp))
@@ -1253,7 +1248,7 @@ namespace DW2WIN
                     continue;
                 }
 
-                var vMapping = tempMapping.ToString().Split(',');
+                var vMapping = tempMapping.Split(',');
 
                 if (vMapping[0].Trim().ToLower() == fieldname.Trim().ToLower())
                 {
@@ -1277,7 +1272,7 @@ namespace DW2WIN
                     continue;
                 }
 
-                var vMapping = tempMapping.ToString().Split(',');
+                var vMapping = tempMapping.Split(',');
 
                 if (vMapping.Length > 1)
                 {
@@ -1310,7 +1305,7 @@ namespace DW2WIN
                     continue;
                 }
 
-                string[] vMapping = tempMapping.ToString().Split(',');
+                string[] vMapping = tempMapping.Split(',');
 
                 if (vMapping[0].Trim().ToLower() == label.Trim().ToLower())
                 {
@@ -1350,7 +1345,7 @@ namespace DW2WIN
 
                 if (TableMappings.Count > 1)
                 {
-                    var tempStr = TableMappings[1].ToString().Split(',');
+                    var tempStr = TableMappings[1].Split(',');
 
                     if (tempStr.Length < 2)
                     {
@@ -1373,13 +1368,12 @@ namespace DW2WIN
                     return "";
                 }
 
-                var tempField = table as DocumentIndexField;
-                var filedTable = tempField?.Item as DocumentIndexFieldTable;
+                var fieldTable = table?.Item as DocumentIndexFieldTable;
 
                 // go thru the table rows
                 zeilen = new List<IList<IList<string>>>();
 
-                foreach (var row in filedTable.Row)
+                foreach (var row in fieldTable.Row)
                 {
 
                     if (Vars.tracekey)
@@ -1404,7 +1398,7 @@ namespace DW2WIN
                             if (col.Item != null)
                             {
                                 tempItem = col.Item.ToString();
-                                tempItemLabel = col.FieldLabel.ToString();
+                                tempItemLabel = col.FieldLabel;
                             }
 
                             spalten.Add(new List<string> { tempMap, tempItem, tempItemLabel });
@@ -1456,7 +1450,7 @@ namespace DW2WIN
                         }
                         else
                         {
-                            var tempSx = statusupdateforexport[c].ToString().Split(',');
+                            var tempSx = statusupdateforexport[c].Split(',');
 
                             // Bug if no exportstatus mapping
                             if (tempSx.Length < 2)
@@ -1503,7 +1497,7 @@ namespace DW2WIN
             // Add update field if not present
             if (!presence && !string.IsNullOrEmpty(updateField))
             {
-                var temp = updateField.ToString().Split(',');
+                var temp = updateField.Split(',');
 
                 var exportStatusField = temp[0].ToUpper();
 
@@ -1592,7 +1586,7 @@ namespace DW2WIN
                 }
 
                 // check type of updatefield
-                var ict = Tools.GetItTypOfFieldInFileCabinet(fileCabinet, fieldNameUpper);
+                var ict = Tools.GetItemTypeOfFieldInFileCabinet(fileCabinet, fieldNameUpper);
 
                 if (ict == ItemChoiceType.Keywords)
                 {
@@ -1664,7 +1658,7 @@ namespace DW2WIN
                 }
 
                 // check type of updatefield
-                var ict = Tools.GetItTypOfFieldInFileCabinet(fileCabinet, fieldNameUpper);
+                var ict = Tools.GetItemTypeOfFieldInFileCabinet(fileCabinet, fieldNameUpper);
 
                 if (ict == ItemChoiceType.Keywords)
                 {
@@ -1673,12 +1667,9 @@ namespace DW2WIN
                     {
                         var docField = document.Fields.Find(x => x.FieldName.Equals(fieldNameUpper));
 
-                        var tempField = new DocumentIndexFieldKeywords();
+                        var keywords = (DocumentIndexFieldKeywords)docField.Item;
 
-                        // cast it
-                        tempField = (DocumentIndexFieldKeywords)docField.Item;
-
-                        tempField.Keyword.Add(updateValue);
+                        keywords.Keyword.Add(updateValue);
 
                         DocumentIndexFields returnFields = new()
                         {
@@ -1805,8 +1796,8 @@ namespace DW2WIN
 
                     var vFilter = tempFilter.Split(',');
 
-                    var fieldName = vFilter[0].ToString().ToUpper();
-                    var fieldValue = vFilter[1].ToString();
+                    var fieldName = vFilter[0].ToUpper();
+                    var fieldValue = vFilter[1];
 
                     // check on date between
                     var betweenPos = fieldValue.ToUpper().IndexOf("BETWEEN");
@@ -1875,12 +1866,8 @@ namespace DW2WIN
         /// <returns></returns>
         public static string AddPrefix(string value, string prefix)
         {
-            var tempVal = "";
-            // check whitespaces
-            tempVal = value.Trim();
-            // ... and datevprefix
-            tempVal = prefix = prefix + tempVal;
-            return tempVal;
+            // check whitespaces ... and datevprefix
+            return prefix + value.Trim();
         }
 
         /// <summary>
@@ -1946,7 +1933,7 @@ namespace DW2WIN
             {
                 try
                 {
-                    DirectoryInfo directoryInfo = Directory.CreateDirectory(newdirectory);
+                    Directory.CreateDirectory(newdirectory);
                     Tools.WriteLog($"I=>Directory created: {newdirectory}", "I");
                 }
                 catch (Exception e)
@@ -2315,7 +2302,7 @@ namespace DW2WIN
 
                     var vFilter = tempFilter.Split(',');
 
-                    query.Condition.Add(DialogExpressionCondition.Create(vFilter[0].ToString(), vFilter[1].ToString()));
+                    query.Condition.Add(DialogExpressionCondition.Create(vFilter[0], vFilter[1]));
                 }
             }
             catch (Exception e)
@@ -2335,12 +2322,12 @@ namespace DW2WIN
                         if (mark == TaldavanDebitCreditMark.Credit)
                         {
                             var vFilter = creditFilter.Split(',');
-                            query.Condition.Add(DialogExpressionCondition.Create(vFilter[0].ToString(), vFilter[1].ToString()));
+                            query.Condition.Add(DialogExpressionCondition.Create(vFilter[0], vFilter[1]));
                         }
                         else if (mark == TaldavanDebitCreditMark.Debit)
                         {
                             var vFilter = debitFilter.Split(',');
-                            query.Condition.Add(DialogExpressionCondition.Create(vFilter[0].ToString(), vFilter[1].ToString()));
+                            query.Condition.Add(DialogExpressionCondition.Create(vFilter[0], vFilter[1]));
                         }
                     }
                     catch (Exception e)
@@ -2545,9 +2532,9 @@ namespace DW2WIN
 
             if (document.Sections.Count > 1)
             {
-                var x1 = document.Sections[0].GetSectionFromSelfRelation();
+                var firstSection = document.Sections[0].GetSectionFromSelfRelation();
 
-                if ((x1.ContentType ?? "").Equals("application/xml", StringComparison.OrdinalIgnoreCase))
+                if ((firstSection.ContentType ?? "").Equals("application/xml", StringComparison.OrdinalIgnoreCase))
                 {
                     if (!IEFSuite.belegtransfersettings.FirstSectionOnly)
                     {
@@ -2680,8 +2667,8 @@ namespace DW2WIN
                 return false;
             }
 
-            var truthyValues = new[] { "false", "no", "n", "0" };
-            return !truthyValues.Any(v => raw.Equals(v, StringComparison.OrdinalIgnoreCase));
+            var falsyValues = new[] { "false", "no", "n", "0" };
+            return !falsyValues.Any(v => raw.Equals(v, StringComparison.OrdinalIgnoreCase));
         }
         /// <summary>
         /// create the actual file for downloading
@@ -2735,8 +2722,6 @@ namespace DW2WIN
         public static List<Document> FindWithKey(PlatformClient platformClient, FileCabinet fileCabinet, string key,
             string keyvalue)
         {
-            List<Document> Dl = new();
-
             var query = new DialogExpression
             {
                 Operation = DialogExpressionOperation.And,
@@ -2747,9 +2732,7 @@ namespace DW2WIN
                 Count = 100
             };
 
-            Dl = ReadDW(platformClient, fileCabinet.Name, false, query);
-
-            return Dl;
+            return ReadDW(platformClient, fileCabinet.Name, false, query);
         }
 
         /// <summary>
@@ -2802,7 +2785,7 @@ namespace DW2WIN
                         continue;
                     }
 
-                    var vx = tempMapping.ToString().Split(',');
+                    var vx = tempMapping.Split(',');
 
                     var fieldName = vx[0].ToUpper().Trim();
 
@@ -2997,7 +2980,7 @@ namespace DW2WIN
             catch (Exception e)
             {
                 // Throtlling errors might break an import/export run
-                if (e.Message.ToString().StartsWith("429"))
+                if (e.Message.StartsWith("429"))
                 {
                     int waitSec = 0;
 
@@ -3007,7 +2990,7 @@ namespace DW2WIN
 
                         if (startPos != -1)
                         {
-                            startPos = e.Message.IndexOf("for") + 4;
+                            startPos += 4;
 
                             int endPos = e.Message.IndexOf(" more");
                             string tempStr = e.Message.Substring(startPos, endPos - startPos);
@@ -3090,7 +3073,7 @@ namespace DW2WIN
 
                     uploadFileinfo = new FileInfo(file);
 
-                    var uploadRes = fileCabinet.UploadDocument(documentToUpload, uploadFileinfo);
+                    fileCabinet.UploadDocument(documentToUpload, uploadFileinfo);
                 }
                 catch (Exception e)
                 {
@@ -3216,8 +3199,7 @@ namespace DW2WIN
 
                     // select parameter entry with correct dateiname or next one if none
 
-                    var notFound = new Document();
-                    var tempDesiredStatus = dd[0];
+                    var parameterDoc = new Document();
 
                     foreach (var doc in dd)
                     {
@@ -3228,13 +3210,12 @@ namespace DW2WIN
 
                         if (docName.Item == null || docName.Item.ToString() == Vars.IEFDATEINAME || Vars.IEFDATEINAME == "")
                         {
-                            notFound = doc;
-                            tempDesiredStatus = notFound.GetDocumentFromSelfRelation();
+                            parameterDoc = doc;
                             break;
                         }
                     }
 
-                    var tempDoc = notFound.GetDocumentFromSelfRelation();
+                    var tempDoc = parameterDoc.GetDocumentFromSelfRelation();
 
                     if (tempDoc != null)
                     {
@@ -3348,7 +3329,7 @@ namespace DW2WIN
                     {
                         if (!Directory.Exists(newDirectory))
                         {
-                            DirectoryInfo di = Directory.CreateDirectory(newDirectory);
+                            Directory.CreateDirectory(newDirectory);
                             WriteLog("Folder " + newDirectory + " created", "I");
                         }
                     }
@@ -3419,8 +3400,7 @@ namespace DW2WIN
 
         public static EXTFFields ReadEXTFFields(string[] csvline)
         {
-            var arr = csvline; 
-            var lineValues = arr.ToList(); 
+            var lineValues = csvline.ToList();
             int count = 0;
 
             EXTFFields eXTFFields = new();
@@ -3557,11 +3537,9 @@ namespace DW2WIN
         private static EXTFField GetEXTFValue(List<string> lineValues, EXTFField eXTFField)
         {
 
-            EXTFField eXTFl = eXTFField;
+            eXTFField.EXTFValue = lineValues[eXTFField.EXTFPos];
 
-            eXTFl.EXTFValue = lineValues[eXTFField.EXTFPos];
-
-            return eXTFl;
+            return eXTFField;
         }
 
         public static EXTFHeader ReadEXTFHeader(string[] csvline)
@@ -3625,9 +3603,9 @@ namespace DW2WIN
             // Save csvFile in archive, if present
             //
 
-            var fileCabinet1 = platformClient.GetFileCabinet(Vars.iefArchive);
+            var iefCabinet = platformClient.GetFileCabinet(Vars.iefArchive);
 
-            if (fileCabinet1 == null)
+            if (iefCabinet == null)
             {
                 Tools.WriteLog("E=>Archive " + Vars.iefArchive + " not found", "E");
                 return 1;
@@ -3659,9 +3637,9 @@ namespace DW2WIN
                 }
 
                 // upload if requested
-                foreach (var temphost in Vars.UploadFileList)
+                foreach (var uploadFile in Vars.UploadFileList)
                 {
-                    rc = Tools.UploadSingleFileToFileCabinet(fileCabinet1, temphost, Vars.iefArchiveEntryfield, Path.GetFileName(temphost), Vars.iefArchiveDescriptionfield, Vars.emailSubject, company);
+                    rc = Tools.UploadSingleFileToFileCabinet(iefCabinet, uploadFile, Vars.iefArchiveEntryfield, Path.GetFileName(uploadFile), Vars.iefArchiveDescriptionfield, Vars.emailSubject, company);
                     if (rc != 0)
                     {
                         break;
@@ -3706,15 +3684,15 @@ namespace DW2WIN
             try
             {
                 string[] vEndTime = endTime.Split(':');
-                int ieMinuten = Convert.ToInt32(vEndTime[0]);
-                int ieStunden = Convert.ToInt32(vEndTime[1]);
+                int ieStunden = Convert.ToInt32(vEndTime[0]);
+                int ieMinuten = Convert.ToInt32(vEndTime[1]);
 
                 var c = DateTime.Now;
-                int aktuellerMinuten = c.Hour;
-                int aktuellerStunden = c.Minute;
+                int aktuellerStunden = c.Hour;
+                int aktuellerMinuten = c.Minute;
 
-                int ieSumme = ieStunden * 60 + ieMinuten * 3600;
-                int aktuellerSumme = aktuellerStunden * 60 + aktuellerMinuten * 3600;
+                int ieSumme = ieMinuten * 60 + ieStunden * 3600;
+                int aktuellerSumme = aktuellerMinuten * 60 + aktuellerStunden * 3600;
 
                 if (aktuellerSumme > ieSumme)
                 {
@@ -3738,7 +3716,7 @@ namespace DW2WIN
             foreach (DocumentIndexField TempField in doc.Fields)
             {
 
-                var ict = GetItTypOfFieldInFileCabinet(Vars.fileCabinet, TempField.FieldName);
+                var ict = GetItemTypeOfFieldInFileCabinet(Vars.fileCabinet, TempField.FieldName);
 
                 // is it a table?
                 if (ict == ItemChoiceType.Table)
