@@ -100,7 +100,7 @@ namespace DW2WIN
                         break;
                     }
 
-                    filter.Condition.Add(DialogExpressionCondition.Create((filterWert[0]).ToUpper(), (filterWert[1]).ToUpper()));
+                    filter.Condition.Add(DialogExpressionCondition.Create(filterWert[0].ToUpper(), filterWert[1].ToUpper()));
                     if (filterWert[0].ToUpper() == updateField?.Split(',')[0].ToUpper())
                     {
                         extraUpdateFeldExists = true;
@@ -200,7 +200,7 @@ namespace DW2WIN
                                 {
                                     Tools.WriteLog("Try creating folder " + targetFolder, "I");
                                 }
-                                DirectoryInfo di = Directory.CreateDirectory(targetFolder);
+                                Directory.CreateDirectory(targetFolder);
                                 Tools.WriteLog("Folder " + targetFolder + " created", "I");
                             }
                         }
@@ -222,11 +222,7 @@ namespace DW2WIN
                         newFileName = Tools.CreateFile(download, newFileName, sysTemp);
                         if (newFileName != "")
                         {
-                            string fileNameWithDW_DOC_ID_SUFFIX = Path.GetFileNameWithoutExtension(download.FileName.Trim());
-                            string newFileNameExtensionWithDW_DOC_ID_SUFFIX = Path.GetExtension(download.FileName.Trim());
-                            string fileNameWithDW_DOC_ID_SUFFIXAndOriginalExtension = fileNameWithDW_DOC_ID_SUFFIX + "." + dwdocid + newFileNameExtensionWithDW_DOC_ID_SUFFIX;
-
-                            string targetFilename = Path.Combine(targetFolder, fileNameWithDW_DOC_ID_SUFFIXAndOriginalExtension);
+                            string targetFilename = Path.Combine(targetFolder, newFileNameWithoutExtension + "." + dwdocid + newFileNameExtension);
 
                             // Zurückmelden
                             if (!noupdate)
@@ -307,7 +303,6 @@ namespace DW2WIN
             try
             {
                 string teilPath = "";
-                DocumentIndexField f1 = new DocumentIndexField();
                 List<KeyValuePair<string, string>> mappingEnVrac = new List<KeyValuePair<string, string>>();
 
                 foreach (string mapping in mappings)

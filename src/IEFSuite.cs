@@ -646,8 +646,6 @@ namespace DW2WIN
 
                 Vars.fileCabinet = fileCabinet;
                 Vars.cabinetGuid = fileCabinet.Id;
-                string fileCabinetId = "";
-                fileCabinetId = fileCabinet.Id;
 
                 string parsedDate = DateTime.Now.ToString("yyyy.MM.dd.HHmmss");
 
@@ -1206,7 +1204,7 @@ namespace DW2WIN
                 try
                 {
                     var triggerKey = new TriggerKey("IEFtrigger", "IEF");
-                    var jobKey = new JobKey("DW2WIN", "IEF");
+                    var jobKey = ScheduleService.ExportJobKey;
 
                     int minutes = 0;
                     bool runOnce = desired == "0";
@@ -1514,7 +1512,7 @@ namespace DW2WIN
                 catch (Exception ex)
                 {
                     Tools.WriteLog($"Could not connect to server {Vars.DocuWareServerUrl}: {ex.Message}", "E");
-                    if (!(ex.Message.IndexOf("Invalid user credentials") == -1))
+                    if (ex.Message.Contains("Invalid user credentials"))
                     {
                         QuitProgram(6);
                         return;
@@ -1752,7 +1750,7 @@ namespace DW2WIN
                     // in case of misuse of file writing access, ignore
                 }
                 Tools.Email("", "", Vars.emailSender, Vars.emailReceiver, $"DW2WIN Connect error to: {Vars.DocuWareServerUrl} {ex.Message}", DateTime.Now.ToString("yyyy.MM.dd.HHmmss"));
-                if (!(ex.Message.IndexOf("Invalid user credentials") == -1))
+                if (ex.Message.Contains("Invalid user credentials"))
                 {
                     QuitProgram(6);
                     return;
@@ -1791,8 +1789,8 @@ namespace DW2WIN
                     return null;
                 }
 
-                FileCabinet fileCabinet1 = Vars.platformClient.GetFileCabinet(fileCabinetName);
-                if (fileCabinet1 == null)
+                FileCabinet fileCabinet = Vars.platformClient.GetFileCabinet(fileCabinetName);
+                if (fileCabinet == null)
                 {
                     Tools.WriteLog($"File Cabinet {fileCabinetName} not found", "");
                     try
@@ -1815,7 +1813,7 @@ namespace DW2WIN
                     return null;
                 }
 
-                return fileCabinet1.GetFileCabinetFromSelfRelation();
+                return fileCabinet.GetFileCabinetFromSelfRelation();
             }
             catch (Exception ex)
             {
@@ -1864,10 +1862,9 @@ namespace DW2WIN
         {
             if (!Vars.init)
                 return;
-            List<Document> documents = new List<Document>();
-            List<string> seqfilter = new List<string>();
-            seqfilter.Add($"DATEINAME,{(string.IsNullOrWhiteSpace(Vars.IEFDATEINAME) ? "EMPTY() OR IEF" : Vars.IEFDATEINAME)}");
-            documents = Tools.FindWithKeyAndFilter(Vars.platformClient, Vars.fileCabinet, Vars.Parameter, "DATEIART", seqfilter, null, null, TaldavanDebitCreditMark.Credit);
+            List<string> checkfilter = new List<string>();
+            checkfilter.Add($"DATEINAME,{(string.IsNullOrWhiteSpace(Vars.IEFDATEINAME) ? "EMPTY() OR IEF" : Vars.IEFDATEINAME)}");
+            List<Document> documents = Tools.FindWithKeyAndFilter(Vars.platformClient, Vars.fileCabinet, Vars.Parameter, "DATEIART", checkfilter, null, null, TaldavanDebitCreditMark.Credit);
 
             if (documents.Count > 0)
             {
@@ -1875,8 +1872,7 @@ namespace DW2WIN
                 Document doc = checkDoc.GetDocumentFromSelfRelation();
                 DocumentIndexField tableField = doc.Fields.FirstOrDefault(f => f.FieldName == Vars.Parameter && f.ItemElementName == ItemChoiceType.Table);
                 DocumentIndexFieldTable tableToUpdate = tableField.Item as DocumentIndexFieldTable;
-                DocumentIndexFieldTableRow tableFieldRow = new DocumentIndexFieldTableRow();
-                tableFieldRow = CreateTableRow(group, parm, defaultValue);
+                DocumentIndexFieldTableRow tableFieldRow = CreateTableRow(group, parm, defaultValue);
 
                 tableToUpdate.Row.Add(tableFieldRow);
                 DocumentIndexFields newDocumentIndexFields = new DocumentIndexFields
@@ -2071,9 +2067,7 @@ namespace DW2WIN
                     Fields = new List<DocumentIndexField>(documentIndexFields)
                 };
 
-                Document document1 = Vars.fileCabinet.UploadDocument(document);
-
-                return document1;
+                return Vars.fileCabinet.UploadDocument(document);
             }
             catch (Exception ex)
             {
@@ -2205,32 +2199,32 @@ namespace DW2WIN
                 Tools.WriteLog("GetLoginDataFromRegistry", "T");
             }
 
-            RegistryKey class1Key = null;
-            RegistryKey basekey = null;
-            RegistryKey serverkey = null;
+            RegistryKey softwareKey = null;
+            RegistryKey taldavanKey = null;
+            RegistryKey dw2winKey = null;
 
             try
             {
-                object iefpath;
+                object setting;
                 object company;
-                object user1;
+                object user;
                 object password;
                 object server;
                 object impersonate;
-                object orgs;
+                object org;
 
-                class1Key = Registry.LocalMachine.OpenSubKey(
+                softwareKey = Registry.LocalMachine.OpenSubKey(
 
                   @"Software",
 
                   false);
 
-                if (class1Key != null)
+                if (softwareKey != null)
                 {
-                    basekey = class1Key.OpenSubKey("taldavan");
-                    if (basekey != null)
+                    taldavanKey = softwareKey.OpenSubKey("taldavan");
+                    if (taldavanKey != null)
                     {
-                        serverkey = basekey.OpenSubKey("DW2WIN");
+                        dw2winKey = taldavanKey.OpenSubKey("DW2WIN");
                     }
                     else
                     {
@@ -2239,42 +2233,42 @@ namespace DW2WIN
                     }
                 }
 
-                if (class1Key != null && basekey != null && serverkey != null)
+                if (softwareKey != null && taldavanKey != null && dw2winKey != null)
                 {
-                    company = serverkey.GetValue("CUSTOMER");
-                    user1 = serverkey.GetValue("USER");
-                    password = serverkey.GetValue("PASSWORD");
-                    server = serverkey.GetValue("URL");
-                    impersonate = serverkey.GetValue("TRUSTEDUSER");
-                    orgs = serverkey.GetValue("ORG");
-                    if (company == null || user1 == null || password == null ||
-                            server == null || orgs == null)
+                    company = dw2winKey.GetValue("CUSTOMER");
+                    user = dw2winKey.GetValue("USER");
+                    password = dw2winKey.GetValue("PASSWORD");
+                    server = dw2winKey.GetValue("URL");
+                    impersonate = dw2winKey.GetValue("TRUSTEDUSER");
+                    org = dw2winKey.GetValue("ORG");
+                    if (company == null || user == null || password == null ||
+                            server == null || org == null)
                     {
                         Tools.WriteLog("E=>Registry entries incomplete (CUSTOMER/USER/PASSWORD/URL/ORG).", "E");
                         return 1;
                     }
 
-                    userName = user1.ToString().Trim();
+                    userName = user.ToString().Trim();
                     userPassword = password.ToString().Trim();
                     Vars.customer = company.ToString().Trim();
-                    Vars.organizationName = orgs.ToString().Trim();
+                    Vars.organizationName = org.ToString().Trim();
                     Vars.DocuWareServerUrl = server.ToString().Trim();
                     Vars.impersonatedUserName = impersonate?.ToString().Trim() ?? "";
 
-                    iefpath = serverkey.GetValue("PARAMETER");
-                    if (iefpath != null)
+                    setting = dw2winKey.GetValue("PARAMETER");
+                    if (setting != null)
                     {
-                        Vars.Parameter = iefpath.ToString().Trim().ToUpper();
+                        Vars.Parameter = setting.ToString().Trim().ToUpper();
                     }
 
-                    iefpath = serverkey.GetValue("DATEINAME");
-                    if (iefpath != null)
+                    setting = dw2winKey.GetValue("DATEINAME");
+                    if (setting != null)
                     {
-                        if (!string.IsNullOrEmpty(iefpath.ToString()))
+                        if (!string.IsNullOrEmpty(setting.ToString()))
                         {
                             if (string.IsNullOrWhiteSpace(Vars.IEFDATEINAME))
                             {
-                                Vars.IEFDATEINAME = iefpath.ToString().Trim().ToUpper();
+                                Vars.IEFDATEINAME = setting.ToString().Trim().ToUpper();
                             }
                         }
                     }
@@ -2530,8 +2524,7 @@ namespace DW2WIN
 
                 });
 
-                int exitCode = (int)Convert.ChangeType(rc, rc.GetTypeCode());
-                Environment.ExitCode = exitCode;
+                Environment.ExitCode = (int)rc;
 
             }
         }

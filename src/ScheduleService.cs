@@ -8,7 +8,7 @@ namespace DW2WIN
     /// </summary>
     public class ScheduleService
     {
-        private static readonly JobKey ExportJobKey = new JobKey("DW2WIN", "IEF");
+        internal static readonly JobKey ExportJobKey = new JobKey("DW2WIN", "IEF");
 
         public void Start()
         {
