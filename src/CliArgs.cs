@@ -222,7 +222,7 @@ namespace DW2WIN
         /// </summary>
         public static bool IsSetupCommand(string arg)
         {
-            switch ((arg ?? "").ToUpper())
+            switch ((arg ?? "").ToUpperInvariant())
             {
                 case "INSTALL-SERVICE":
                 case "INSTALL-TASK":

@@ -316,6 +316,7 @@ namespace DW2WIN
 
                     string[] mappingwerte = mapping.Split(',');
                     string dwField = mappingwerte[0].ToUpper();
+                    int lineStart = mappingEnVrac.Count;
                     for (int i = 1; i < mappingwerte.Length; i++)
                     {
                         // ;[mapping,statusauffalsch,ExportFail];
@@ -334,7 +335,7 @@ namespace DW2WIN
                     {
                         string fItem = field.Item.ToString();
 
-                        var fold = mappingEnVrac.Find(x => x.Key.Equals(fItem, StringComparison.OrdinalIgnoreCase));
+                        var fold = mappingEnVrac.Skip(lineStart).FirstOrDefault(x => x.Key.Equals(fItem, StringComparison.OrdinalIgnoreCase));
                         if (fold.Key != null) // string found!
                         {
                             teilPath = fold.Value;

@@ -2273,11 +2273,22 @@ namespace DW2WIN
                         }
                     }
                 }
+                else
+                {
+                    Tools.WriteLog("Registry entries not found", "E");
+                    return 1;
+                }
             }
             catch (Exception ex)
             {
                 Tools.WriteLog($"Error on registry {ex.Message}", "E");
                 return 1;
+            }
+            finally
+            {
+                dw2winKey?.Dispose();
+                taldavanKey?.Dispose();
+                softwareKey?.Dispose();
             }
 
             return 0;
@@ -2382,7 +2393,7 @@ namespace DW2WIN
             {
                 foreach (var arg in args)
                 {
-                    switch (arg.ToUpper())
+                    switch (arg.ToUpperInvariant())
                     {
                         case "HELP":
                             release = false;

@@ -241,8 +241,8 @@ namespace DW2WIN
 
             try
             {
-                var mail = new MailMessage();
-                var smtp = new SmtpClient();
+                using var mail = new MailMessage();
+                using var smtp = new SmtpClient();
 
                 mail.From = new MailAddress(sender);
 
@@ -296,8 +296,8 @@ namespace DW2WIN
                     var avHtml = AlternateView.CreateAlternateViewFromString(mail.Body, null, System.Net.Mime.MediaTypeNames.Text.Html);
 
                     var logo = new LinkedResource(Vars.emailLogo);
+                    avHtml.LinkedResources.Add(logo);
                     mail.AlternateViews.Add(avHtml);
-                    logo.Dispose();
                 }
                 catch
                 {
@@ -310,8 +310,6 @@ namespace DW2WIN
                 smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
 
                 smtp.Send(mail);
-                mail.Dispose();
-                smtp.Dispose();
             }
             catch (Exception e)
             {
@@ -566,7 +564,7 @@ namespace DW2WIN
                             }
                             else
                             {
-                                if (compareValue != rowField.Item.ToString())
+                                if (convDate != rowField.Item.ToString())
                                 {
                                     returnbool = false;
                                 }
@@ -744,8 +742,7 @@ namespace DW2WIN
 
             try
             {
-                DateTime convValue;
-                DateTime.TryParse(sValue, provider, DateTimeStyles.None, out convValue);
+                DateTime convValue = DateTime.Parse(sValue, provider, DateTimeStyles.None);
 
                 if (!string.IsNullOrEmpty(dbLanguage))
                 {
@@ -1710,6 +1707,7 @@ namespace DW2WIN
             catch (Exception e)
             {
                 WriteLog($"E=>General error {e.Message} on adding value in ChangeSingleIndexValue", "E");
+                throw;
             }
         }
 
@@ -2746,7 +2744,7 @@ namespace DW2WIN
 
             List<int> pos = new();
 
-            int investigator = 0;
+            int investigator = -1;
             for (; ; )
             {
                 investigator = checkfield.IndexOf(docIdIdentifier.ToUpper(), investigator + 1);
@@ -3358,6 +3356,7 @@ namespace DW2WIN
                     if (!IsInsideFolder(newDirectory, targetPath))
                     {
                         WriteLog($"E=>File name '{tempName}' of document {indexedDoc.Id} leads outside of '{newDirectory}', skipped", "E");
+                        downloadedFile.Stream.Dispose();
                         continue;
                     }
 

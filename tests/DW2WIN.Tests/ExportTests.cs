@@ -56,6 +56,21 @@ namespace DW2WIN.Tests
             Assert.Equal(new[] { "CSVDateien/buchungen-2026-11.2.csv" }, Program.Exported(stage));
         }
 
+        /// <summary>A mapping line picks a folder by its own field's value only, not by another line's type names.</summary>
+        [Fact]
+        public void AMappingLineMatchesOnlyItsOwnField()
+        {
+            using var stage = new Stage();
+            Program.LogIn(stage);
+            Program.License("DW2WIN");
+            Program.Configure(stage, ("fileTransferMappings", "MANDANT,dw2csv,Mandant"));
+            Vars.DwDocId = "2";
+
+            Program.Export();
+
+            Assert.Equal(new[] { "CSVDateien/buchungen-2026-11.2.csv" }, Program.Exported(stage));
+        }
+
         /// <summary>statusUpdate as name plus value; a copy that fails (a full disk) leaves the document unmarked, so the next run exports it.</summary>
         [Fact]
         public void AFailedCopyLeavesTheDocumentUnmarkedAndTheStatusValueIsWrittenToItsField()

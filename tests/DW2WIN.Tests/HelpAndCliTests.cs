@@ -47,6 +47,21 @@ namespace DW2WIN.Tests
         }
 
         [Fact]
+        public void ASetupVerbIsRecognisedInLowerCaseUnderATurkishCulture()
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+            try
+            {
+                Assert.True(CliArgs.IsSetupCommand("install-task"));
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void MergeWithDefaultsKeepsTheAdminsValueAndAddsWhatIsMissing()
         {
             string[] merged = CliArgs.MergeWithDefaults(

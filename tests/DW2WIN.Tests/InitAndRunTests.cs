@@ -88,6 +88,11 @@ namespace DW2WIN.Tests
             var wrongPassword = stage.Run("-c", "demo", "-p", "guess", "--nopause");
             Assert.Equal(1, wrongPassword.ExitCode);
             Assert.DoesNotContain("Accessing : IEF", wrongPassword.Output);
+
+            Directory.Delete(Path.Combine(stage.Registry, "LocalMachine", "software", "taldavan", "dw2win"), true);
+            var withoutProductKey = stage.Run("--nopause");
+            Assert.Equal(1, withoutProductKey.ExitCode);
+            Assert.Contains("Registry entries not found", withoutProductKey.Output);
         }
     }
 }
