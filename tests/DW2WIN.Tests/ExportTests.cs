@@ -42,23 +42,9 @@ namespace DW2WIN.Tests
             Assert.True(log.Has("Docs found in Buchhaltung: 0, written: 0"));
         }
 
+        /// <summary>Also: a mapping line picks a folder by its own field's value only, not by another line's type names.</summary>
         [Fact]
-        public void DwDocIdExportsJustThatDocument()
-        {
-            using var stage = new Stage();
-            Program.LogIn(stage);
-            Program.License("DW2WIN");
-            Program.Configure(stage);
-            Vars.DwDocId = "2";
-
-            Program.Export();
-
-            Assert.Equal(new[] { "CSVDateien/buchungen-2026-11.2.csv" }, Program.Exported(stage));
-        }
-
-        /// <summary>A mapping line picks a folder by its own field's value only, not by another line's type names.</summary>
-        [Fact]
-        public void AMappingLineMatchesOnlyItsOwnField()
+        public void DwDocIdExportsJustThatDocumentIntoTheFolderOfItsOwnMappingLine()
         {
             using var stage = new Stage();
             Program.LogIn(stage);
